@@ -40,11 +40,11 @@ internal sealed class BulletHellEffect : EffectModule, IEffect<EffectContext>
     public override void Register(EffectRegistry registry)
     {
         registry.Register(
-            Name: "BulletHell",
-            Trigger: EffectTrigger.StartedLanding,
-            Impact: EffectRegistry.EffectImpact.High,
-            Duration: 2f,
-            Effect: this
+            "BulletHell",
+            EffectTrigger.StartedLanding,
+            EffectRegistry.EffectImpact.High,
+            2f,
+            this
         );
     }
 

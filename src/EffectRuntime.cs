@@ -121,6 +121,6 @@ internal sealed class EffectRuntime : MonoBehaviour
         }
         _logger?.LogInfo($"SchizoLC runtime destroyed with {Effects?.RegisteredEventCount ?? 0} registered events.");
         Effects?.Dispose();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 }

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using HarmonyLib;
-using SchizoLC.Effects;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -353,7 +352,7 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
             if ((watched - body.position).sqrMagnitude < DismissDistance * DismissDistance ||
                 now >= (apparition.HideAt ?? apparition.UnseenUntil))
             {
-                Destroy(apparition.Root);
+                UnityEngine.Object.Destroy(apparition.Root);
                 _apparitions.RemoveAt(i);
                 continue;
             }
@@ -397,7 +396,7 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
         {
             if (apparition.Root != null)
             {
-                Destroy(apparition.Root);
+                UnityEngine.Object.Destroy(apparition.Root);
             }
         }
 

@@ -6,7 +6,6 @@
  * and then Deactivate restores the real sun and clock.
  */
 using HarmonyLib;
-using SchizoLC.Effects;
 using UnityEngine;
 
 namespace SchizoLC;

@@ -27,7 +27,7 @@ internal sealed class LightsOffEffect : EffectModule, IEffect<EffectContext>
             "LightsOff",
             EffectTrigger.FacilityMinuteElapsed,
             EffectRegistry.EffectImpact.Medium,
-            chancePerRound: 0.5f,
+            defaultChancePercent: 0.5f,
             this,
             context => context.Location == EffectLocation.Facility,
             CanPrepare);

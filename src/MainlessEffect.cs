@@ -279,10 +279,9 @@ internal sealed class MainlessEffect : EffectModule, IEffect<EntranceTeleport[]>
             "Mainless",
             EffectTrigger.StartedLanding,
             EffectRegistry.EffectImpact.High,
-            chancePerRound: 1f,
+            defaultChancePercent: 1f,
             new TryPrepareEffect<EntranceTeleport[]>(TryPrepare),
-            this,
-            passToActivation: true);
+            this);
 
     public override void InstallPatches(Harmony harmony)
     {

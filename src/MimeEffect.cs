@@ -19,7 +19,7 @@ internal sealed class MimeEffect : EffectModule, IEffect<EffectContext>
             "Mime",
             EffectTrigger.StartedLanding,
             EffectRegistry.EffectImpact.High,
-            chancePerRound: 2f,
+            defaultChancePercent: 2f,
             this);
 
     public override void InstallPatches(Harmony harmony)

@@ -36,10 +36,9 @@ internal sealed class MineEffect : EffectModule, IEffect<MineEffect.Playback>
             "Mine",
             EffectTrigger.StartedLanding,
             EffectRegistry.EffectImpact.Medium,
-            chancePerRound: 3f,
+            defaultChancePercent: 3f,
             TryPrepare,
-            this,
-            passToActivation: false);
+            this);
 
     private static bool TryPrepare(EffectContext context, out Playback playback)
     {

@@ -27,7 +27,7 @@ internal sealed class MixupEffect : EffectModule, IEffect<Dictionary<Transform, 
             "Mixup",
             EffectTrigger.StartedLanding,
             EffectRegistry.EffectImpact.Low,
-            weight: 5f,
+            defaultChancePercent: 5f,
             TryPrepare,
             this);
     }

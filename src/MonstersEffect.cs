@@ -27,10 +27,9 @@ internal sealed class MonstersEffect : EffectModule, IEffect<MonstersEffect.Play
             "Monsters",
             EffectTrigger.OutdoorsMinuteElapsed,
             EffectRegistry.EffectImpact.Low,
-            weight: 0.5f,
+            defaultChancePercent: 0.5f,
             TryPrepare,
-            this,
-            onlyFacility: true);
+            this);
     }
 
     private bool TryPrepare(EffectContext context, out Playback playback)

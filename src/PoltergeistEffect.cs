@@ -28,10 +28,9 @@ internal sealed class PoltergeistEffect : EffectModule, IEffect<PoltergeistEffec
             "Poltergeist",
             EffectTrigger.FacilityHalfMinuteElapsed,
             EffectRegistry.EffectImpact.Low,
-            weight: 1f,
+            defaultChancePercent: 1f,
             TryPrepare,
-            this,
-            onlyFacility: true);
+            this);
     }
 
     private bool TryPrepare(EffectContext context, out DoorSequence? sequence)

@@ -17,10 +17,9 @@ internal sealed class ScaredEffect : EffectModule, IEffect<PlayerControllerB>
             "Scared",
             EffectTrigger.FacilityHalfMinuteElapsed,
             EffectRegistry.EffectImpact.Low,
-            weight: 0.5f,
+            defaultChancePercent: 0.5f,
             TryPrepare,
-            this,
-            onlyFacility: true);
+            this);
     }
 
     private static bool TryPrepare(EffectContext context, out PlayerControllerB? player)

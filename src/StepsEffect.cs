@@ -94,7 +94,7 @@ internal sealed class StepsEffect : EffectModule, IEffect<StepsEffect.Walk>
 	{
 		registry.Register<Walk>(
 			"Steps", EffectTrigger.FacilityHalfMinuteElapsed, EffectRegistry.EffectImpact.Low, 2f,
-			TryPrepare, this, requireAliveLocalPlayer: true);
+			TryPrepare, this);
 	}
 
 	/// <summary>
@@ -569,7 +569,7 @@ internal sealed class TeleportingEffect : EffectModule, IEffect<TeleportingEffec
 	{
 		registry.Register<Playback>(
 			"Teleporting", EffectTrigger.FacilityWalkingHalfMinuteElapsed, EffectRegistry.EffectImpact.Low, 1f,
-			TryPrepare, this, requireAliveLocalPlayer: true);
+			TryPrepare, this);
 	}
 
 	public override void InstallPatches(Harmony harmony)
@@ -777,7 +777,7 @@ internal sealed class TimeToSellEffect : EffectModule, IEffect<AnimatedObjectTri
 	{
 		registry.Register(
 			"TimeToSell", _approachedBell, EffectRegistry.EffectImpact.Low, 5f,
-			TryPrepare, this, requireAliveLocalPlayer: true);
+			TryPrepare, this);
 	}
 
 	private static bool IsAtCompany(StartOfRound round) => round != null &&

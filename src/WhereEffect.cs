@@ -50,8 +50,7 @@ internal sealed class WhereEffect : EffectModule, IEffect<WhereEffect.Disappeara
     public override void Register(EffectRegistry registry)
     {
         registry.Register(
-            "Where", _leftSight, EffectRegistry.EffectImpact.Medium, 1, TryPrepare, this,
-            forceable: true);
+            "Where", _leftSight, EffectRegistry.EffectImpact.Medium, 1, TryPrepare, this);
     }
 
     public override void InstallPatches(Harmony harmony)
