@@ -21,6 +21,8 @@ foreach (var type in Assembly.Load("SchizoLC").GetTypes().Where(t => t.IsSubclas
     plugins.AddComponent(type);
 
 var round = Moon.Load(moonName);
+// The plugin puts the runtime on the round in one frame; the runtime starts watching it in the next.
+Engine.Step(FrameTime);
 Engine.Step(FrameTime);
 round.StartLanding();
 Engine.Step(FrameTime);

@@ -50,6 +50,7 @@ public sealed class World : IDisposable
 
     public void Land()
     {
+        Engine.Step(Frame);
         Round.StartLanding();
         Engine.Step(Frame);
         Round.FinishLanding();
