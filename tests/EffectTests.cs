@@ -58,8 +58,15 @@ public class EffectTests
     {
         using var world = new World(config: Natural("AlmostHere"));
         Walk(world.Player, Facility + new Vector3(0, 0, -13), 180);
-        world.Run(4);
+        var nearest = 0f;
+        for (var t = 0f; t < 4; t += World.Frame)
+        {
+            world.Run(World.Frame);
+            if (world.Player.isInsideFactory)
+                nearest = Mathf.Min(nearest, world.Player.transform.position.z);
+        }
         Assert.Contains("[sound] SchizoLC Almost Here Sound: LowAction", world.Output);
+        Assert.InRange(nearest, -19.4f + world.Player.grabDistance, -15);
         Assert.False(world.Player.isInsideFactory);
         Assert.Equal(0, world.Player.transform.position.y, 3);
     }
@@ -130,6 +137,27 @@ public class EffectTests
         world.Run(2.2f);
         Assert.Same(original, floor.sharedMesh);
         Assert.Null(GameObject.Find("SchizoLC Derealization"));
+    }
+
+    [Fact]
+    public void Derealization_SlowsWalkingAndLooking()
+    {
+        using var world = new World();
+        var body = world.Player.thisPlayerBody;
+        world.Player.moveAction.value = new Vector2(0, 1);
+        world.Player.lookAction.value = new Vector2(1, 0);
+        (float Walked, float Turned) Second()
+        {
+            var (start, yaw) = (body.position, body.eulerAngles.y);
+            world.Run(1);
+            return ((body.position - start).magnitude, Mathf.DeltaAngle(yaw, body.eulerAngles.y));
+        }
+        var free = Second();
+        Activated(world, "Derealization");
+        world.Run(.5f);
+        var slowed = Second();
+        Assert.InRange(slowed.Walked, .1f, free.Walked * .9f);
+        Assert.InRange(slowed.Turned, .1f, free.Turned * .9f);
     }
 
     [Fact]
