@@ -296,6 +296,7 @@ public class EffectTests
         Assert.NotNull(GameObject.Find("SchizoLC Is It Me"));
         world.Run(1);
         Assert.Null(GameObject.Find("SchizoLC Is It Me"));
+        Assert.All(world.Player.thisPlayerModel.bones, b => Assert.True(b != null && b.IsChildOf(world.Player.transform)));
     }
 
     [Fact]

@@ -32,11 +32,13 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Bounds? _localBounds;
+        Material[] _sharedMaterials = new Material[0];
         internal Dictionary<string, object> properties = new();
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public bool isPartOfStaticBatch { get; set; }
-        public Material[] sharedMaterials { get; set; } = new Material[0];
+        // The engine hands out and keeps copies of the array, as with SkinnedMeshRenderer.bones.
+        public Material[] sharedMaterials { get => (Material[])_sharedMaterials.Clone(); set => _sharedMaterials = (Material[])value.Clone(); }
         public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
         public Bounds localBounds
         {
@@ -56,7 +58,8 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
+        Transform[] _bones = new Transform[0];
+        public Transform[] bones { get => (Transform[])_bones.Clone(); set => _bones = (Transform[])value.Clone(); }
         public Transform rootBone { get; set; }
     }
 
