@@ -19,11 +19,17 @@ internal static class HudScanner
         hud.scanNodes.ContainsValue(node);
 
     /// <summary>
-    /// Shows the node on the first free marker; scrap adds its value to the scanned total.
+    /// Shows the node on the first free marker, as a scan would: only within its range of the
+    /// player's camera and, where it requires line of sight, with nothing in between. Scrap adds
+    /// its value to the scanned total.
     /// </summary>
     internal static void TryScanNode(HUDManager hud, ScanNodeProperties node, PlayerControllerB player)
     {
-        if (IsOnScreen(hud, node))
+        var eye = player.gameplayCamera.transform.position;
+        var distance = (node.transform.position - eye).magnitude;
+        if (IsOnScreen(hud, node) || distance < node.minRange || distance > node.maxRange ||
+            node.requiresLineOfSight && Physics.Linecast(eye, node.transform.position,
+                StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             return;
         foreach (var marker in hud.scanElements)
         {

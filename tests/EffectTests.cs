@@ -278,6 +278,16 @@ public class EffectTests
         }
         HUDManager.Instance.PingScan_performed(default);
         Assert.Equal(nodes.Sum(n => n.scrapValue), HUDManager.Instance.totalScrapScanned);
+
+        // Past its range, a mine in plain view is left off the scan.
+        var hud = HUDManager.Instance;
+        hud.scanNodes.Clear();
+        hud.totalScrapScanned = 0;
+        var eye = world.Player.gameplayCamera.transform;
+        mines[0].transform.parent.position = eye.position + eye.forward * 60;
+        hud.PingScan_performed(default);
+        Assert.DoesNotContain(nodes[0], hud.scanNodes.Values);
+        Assert.Equal(nodes[1].scrapValue, hud.totalScrapScanned);
     }
 
     [Fact]
