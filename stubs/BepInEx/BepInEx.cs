@@ -20,12 +20,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -96,7 +94,7 @@ namespace BepInEx.Configuration
         internal string Section, Key;
         internal ConfigDescription Description;
         internal object DefaultValue;
-        internal abstract object BoxedValue { get; set; }
+        internal abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -116,7 +114,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal override object BoxedValue { get => _value; set => Value = (T) value; }
+        internal override object BoxedValue => _value;
     }
 
     /// <summary>

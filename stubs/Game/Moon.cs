@@ -1,7 +1,8 @@
-// Stands in for the game's moon scenes: Load builds a landed moon (the round, its players and HUD,
-// the ship, the outdoors and the facility) or, asked for "CompanyBuilding", the Company building,
-// as plain data on stand-in objects. Layout: players at the facility's origin facing +z (outdoors
-// at the Company), teammate Blake 1.2 ahead, Casey at (-3, 0, 4); the facility lies 200 below.
+// Stands in for the game's moon scenes: Load builds a moon (the round, its players and HUD, the
+// ship, the outdoors and the facility) or, asked for "CompanyBuilding", the Company building, as
+// plain data on stand-in objects; the host then lands it (StartLanding, FinishLanding). Layout:
+// players at the facility's origin facing +z (outdoors at the Company), teammate Blake 1.2 ahead,
+// Casey at (-3, 0, 4); the facility lies 200 below.
 using System;
 using System.Linq;
 using Dissonance;

@@ -27,7 +27,7 @@ namespace GameNetcodeStuff
         public VoicePlayerState voicePlayerState;
         public DeadBodyInfo deadBody;
         public EnemyAI inAnimationWithEnemy;
-        public InputAction moveAction = new("Move"), lookAction = new("Look");
+        public InputAction moveAction = new(), lookAction = new();
 
         public bool isPlayerControlled, isPlayerDead, criticallyInjured, isSpeedCheating;
         public bool isInHangarShipRoom, isInsideFactory, isInElevator;

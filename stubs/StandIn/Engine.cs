@@ -108,10 +108,8 @@ namespace StandIn
                 Messages[key] = method;
             }
             if (method == null) return;
-            object result = null;
-            try { result = method.Invoke(c, null); }
+            try { method.Invoke(c, null); }
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
-            if (result is IEnumerator routine) Run((MonoBehaviour)c, routine);
         }
 
         // Brings the objects under go in line with their active state: Awake, OnEnable, OnDisable.
@@ -182,8 +180,7 @@ namespace StandIn
 
         internal static Coroutine Run(MonoBehaviour owner, IEnumerator routine)
         {
-            var coroutine = new Coroutine { owner = owner };
-            coroutine.stack.Push(routine);
+            var coroutine = new Coroutine { owner = owner, routine = routine };
             coroutines.Add(coroutine);
             Advance(coroutine);
             return coroutine;
@@ -191,24 +188,9 @@ namespace StandIn
 
         static void Advance(Coroutine c)
         {
-            while (!c.done)
-            {
-                var top = c.stack.Peek();
-                if (!top.MoveNext())
-                {
-                    c.stack.Pop();
-                    c.done = c.stack.Count == 0;
-                    continue;
-                }
-                if (top.Current is IEnumerator nested)
-                {
-                    c.stack.Push(nested);
-                    continue;
-                }
-                c.wait = top.Current is WaitForSeconds w ? Time.now + w.seconds : top.Current;
-                c.frame = Time.frameCount;
-                return;
-            }
+            c.done = !c.routine.MoveNext();
+            c.wait = c.routine.Current;
+            c.frame = Time.frameCount;
         }
 
         static void Resume(bool endOfFrame)
@@ -219,13 +201,7 @@ namespace StandIn
                 if (c.done) continue;
                 bool ready = endOfFrame
                     ? c.wait is WaitForEndOfFrame
-                    : c.frame < Time.frameCount && c.wait switch
-                    {
-                        WaitForEndOfFrame => false,
-                        double until => Time.now >= until,
-                        Coroutine other => other.done,
-                        _ => true,
-                    };
+                    : c.frame < Time.frameCount && c.wait is not WaitForEndOfFrame;
                 if (ready) Advance(c);
             }
             coroutines.RemoveAll(c => c.done);

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
+    public abstract class TMP_Text : UnityEngine.UI.Graphic
     {
         public virtual string text { get; set; } = "";
     }

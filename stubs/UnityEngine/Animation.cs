@@ -36,14 +36,10 @@ namespace UnityEngine
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(int id, bool value) => SetFloat(id, value ? 1 : 0);
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public int GetInteger(int id) => (int)GetFloat(id);
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
         public void SetInteger(int id, int value) => SetFloat(id, value);
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetTrigger(int id) => SetBool(id, true);
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => SetBool(id, false);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
 
         // The named state becomes current at once; there are no transitions.
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) =>

@@ -5,8 +5,6 @@ namespace UnityEngine.InputSystem
     public class InputAction
     {
         public object value;
-        public InputAction(string name = null) => this.name = name;
-        public string name { get; }
         public TValue ReadValue<TValue>() where TValue : struct => value is TValue read ? read : default;
 
         public struct CallbackContext { }

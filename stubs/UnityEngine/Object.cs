@@ -25,9 +25,7 @@ namespace UnityEngine
             get => this is Component c ? c.gameObject.name : _name;
             set { if (this is Component c) c.gameObject.name = value; else _name = value; }
         }
-        public int GetInstanceID() => _id;
         static bool Alive(Object o) => o is not null && !o.destroyed;
-        public static implicit operator bool(Object o) => Alive(o);
         public static bool operator ==(Object a, Object b) => Alive(a) && Alive(b) ? ReferenceEquals(a, b) : !Alive(a) && !Alive(b);
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => this == o as Object;
@@ -39,7 +37,6 @@ namespace UnityEngine
         // Destruction happens at the end of the frame, as in Unity.
         public static void Destroy(Object obj, float t = 0) { if (obj is not null) Engine.pendingDestroy.Add((obj, Time.now + t)); }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
@@ -89,11 +86,9 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !asset && !destroyed && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
         public Scene scene => transform.root.gameObject.ownScene;
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -110,7 +105,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -163,9 +157,7 @@ namespace UnityEngine
         internal bool awoken, enabledCalled, started;
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -194,14 +186,12 @@ namespace UnityEngine
         internal override void OnLive(bool live) => Engine.Send(this, live ? "OnEnable" : "OnDisable");
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Run(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.coroutines) if (c.stack.Contains(routine)) c.done = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.coroutines) if (c.owner == this) c.done = true; }
     }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal Stack<IEnumerator> stack = new();
+        internal IEnumerator routine;
         internal object wait;
         internal int frame;
         internal bool done;
@@ -209,11 +199,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
 
     // Values advance only through StandIn.Engine.Step, so realtime is simulated too.
     public static class Time
@@ -224,7 +209,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime => (float)real;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => (float)real;
         public static double realtimeSinceStartupAsDouble => real;
         public static float timeScale { get; set; } = 1;
         public static int frameCount { get; internal set; }

@@ -47,7 +47,6 @@ namespace UnityEngine
         }
         public Bounds bounds => Physics.WorldBounds(transform, localBounds);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => this.properties = new(properties.values);
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.values = new(this.properties);
     }
 
     public class MeshRenderer : Renderer
@@ -141,19 +140,11 @@ namespace UnityEngine
         public static Shader Find(string name) => new() { name = name };
     }
 
-    public class Texture : Object
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
+    public class Texture : Object { }
 
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-        }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
         public void SetPixels(Color[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -187,24 +178,14 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering, endContextRendering;
-        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering, endCameraRendering;
 
         internal static void Render(List<Camera> cameras)
         {
             if (cameras.Count == 0) return;
             beginContextRendering?.Invoke(default, cameras);
-            foreach (var camera in cameras)
-            {
-                beginCameraRendering?.Invoke(default, camera);
-                endCameraRendering?.Invoke(default, camera);
-            }
             endContextRendering?.Invoke(default, cameras);
         }
 
-        internal static void Reset()
-        {
-            beginContextRendering = endContextRendering = null;
-            beginCameraRendering = endCameraRendering = null;
-        }
+        internal static void Reset() => beginContextRendering = endContextRendering = null;
     }
 }

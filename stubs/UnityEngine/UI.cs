@@ -33,9 +33,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public abstract class MaskableGraphic : Graphic { }
-
-    public class Image : MaskableGraphic { }
+    public class Image : Graphic { }
 }
 
 namespace UnityEngine.Events
@@ -43,14 +41,11 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public abstract class UnityEventBase { }
-
-    public abstract class UnityEventCalls<T> : UnityEventBase where T : System.Delegate
+    public abstract class UnityEventCalls<T> where T : System.Delegate
     {
         internal readonly List<T> calls = new();
         public void AddListener(T call) => calls.Add(call);
         public void RemoveListener(T call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
     }
 
     public class UnityEvent<T0> : UnityEventCalls<UnityAction<T0>>
