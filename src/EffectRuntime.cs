@@ -81,8 +81,8 @@ internal sealed class EffectRuntime : MonoBehaviour
             overlay.layer = canvas.gameObject.layer;
             RectTransform rect = _blackout.rectTransform;
             rect.SetParent(canvas.transform, false);
-            // As the first sibling it draws beneath the canvas's other children.
-            rect.SetAsFirstSibling();
+            // As the last sibling it draws over the canvas's other children.
+            rect.SetAsLastSibling();
             // Stretches the rect over the whole root canvas.
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;

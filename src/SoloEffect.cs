@@ -402,18 +402,17 @@ internal sealed class SoloEffect : EffectModule, IEffect<EffectContext>
     {
         private static void Prefix(ManualCameraRenderer __instance, ref int setRadarTargetIndex, ref bool calledFromRPC)
         {
-            // This bypasses the powered-terminal RPC path. Treat its internal call as owned input.
             SoloEffect active = _active;
             // Only calls on the main map screen are changed.
             if (active?._round == null || __instance != active._round.mapScreen) { return; }
             if (active.HidesRadarTarget(__instance, setRadarTargetIndex))
             {
                 int localIndex = active.LocalRadarIndex(__instance);
-                // The hidden index is swapped for the local player's index when one exists;
-                // otherwise it passes through unchanged.
-                if (localIndex >= 0) { setRadarTargetIndex = localIndex; }
+                // The hidden index is swapped for the local player's index when one exists, and
+                // the swap is kept local by treating it as already networked; otherwise it passes
+                // through unchanged. A switch to a target that isn't hidden is sent as usual.
+                if (localIndex >= 0) { setRadarTargetIndex = localIndex; calledFromRPC = true; }
             }
-            calledFromRPC = true;
         }
     }
 

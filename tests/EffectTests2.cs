@@ -179,6 +179,10 @@ public class EffectTests2
         }
         Assert.False(world.Player.thisPlayerModel.forceRenderingOff);
         Assert.Equal("Alex", world.Round.mapScreenPlayerName.text);
+        var output = world.Watch();
+        world.Round.mapScreen.updateMapTarget(1, false);
+        world.Round.mapScreen.updateMapTarget(0, false);
+        Assert.Equal("[net] map target 0", output().Trim());
         Leave(world);
         foreach (var p in others)
         {

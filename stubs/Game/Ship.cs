@@ -1,7 +1,9 @@
 // Stands in for the game's ship: the terminal, the item dropship, the ship teleporter and the map
-// screen with its radar targets. Switching the monitor and beaming a player are plain public calls.
+// screen with its radar targets. Switching the monitor and beaming a player are plain public calls;
+// a monitor switch that didn't come from an RPC prints the switch it sends to the other players.
 using System.Collections.Generic;
 using GameNetcodeStuff;
+using StandIn;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -50,6 +52,7 @@ public class ManualCameraRenderer : NetworkBehaviour
 
     public void updateMapTarget(int setRadarTargetIndex, bool calledFromRPC = true)
     {
+        if (!calledFromRPC) Engine.Print($"[net] map target {setRadarTargetIndex}");
         targetTransformIndex = setRadarTargetIndex;
         targetedPlayer = radarTargets[setRadarTargetIndex].transform.GetComponent<PlayerControllerB>();
         UpdateRadarTargetName();

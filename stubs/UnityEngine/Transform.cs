@@ -77,11 +77,11 @@ namespace UnityEngine
             Engine.Refresh(gameObject);
         }
 
-        public void SetAsFirstSibling()
+        public void SetAsLastSibling()
         {
             if (_parent == null) return;
             _parent.children.Remove(this);
-            _parent.children.Insert(0, this);
+            _parent.children.Add(this);
         }
         public bool IsChildOf(Transform parent)
         {
