@@ -434,7 +434,7 @@ internal sealed class AlmostHereEffect : EffectModule, IEffect<AlmostHereEffect.
         _restoreView = _round.StartCoroutine(RestoreViewAfterRendering());
     }
 
-    private System.Collections.IEnumerator RestoreViewAfterRendering()
+    private IEnumerator RestoreViewAfterRendering()
     {
         yield return EndOfFrame;
         RestoreView();

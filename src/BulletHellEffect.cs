@@ -218,7 +218,7 @@ internal sealed class BulletHellEffect : EffectModule, IEffect<EffectContext>
 
             if (hudManager != null)
             {
-                global::SchizoLC.HudScanner.RemoveNode(hudManager, node);
+                HudScanner.RemoveNode(hudManager, node);
             }
         }
     }

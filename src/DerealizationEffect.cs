@@ -9,7 +9,6 @@
  */
 using GameNetcodeStuff;
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -45,7 +44,7 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
     private static DerealizationEffect? _active;
 
     internal static bool IsActive => _active != null;
-    private GameNetcodeStuff.PlayerControllerB? _player;
+    private PlayerControllerB? _player;
     private StartOfRound? _round;
     private AudioSource? _warning;
     private Camera? _renderCamera;
@@ -116,7 +115,7 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
         /// While the run is in progress for this player, the first read in Update sees 1 in place
         /// of the stored value.
         /// </summary>
-        private static int GetSprintHindrance(GameNetcodeStuff.PlayerControllerB player)
+        private static int GetSprintHindrance(PlayerControllerB player)
         {
             var active = _active;
             return active == null || active._player != player || active.Progress >= 1 ?
@@ -127,7 +126,7 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
         /// Speed scales from 1x down to 0.25x as progress rises, so progress 0.5 gives 0.625x. At
         /// progress 1 the real value returns, even before LateUpdate has deactivated the run.
         /// </summary>
-        private static float GetMovementSpeed(GameNetcodeStuff.PlayerControllerB player)
+        private static float GetMovementSpeed(PlayerControllerB player)
         {
             var active = _active;
             return active == null || active._player != player || active.Progress >= 1 ?
@@ -194,7 +193,7 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
     /// The gameplay camera must also be the round's active camera, so a player who is not viewing
     /// through their own camera fails. LateUpdate and the render callback repeat this check.
     /// </summary>
-    private static bool CanPlay(GameNetcodeStuff.PlayerControllerB player, StartOfRound round)
+    private static bool CanPlay(PlayerControllerB player, StartOfRound round)
     {
         var camera = player.gameplayCamera;
         return round.shipHasLanded && !round.shipIsLeaving && player.isPlayerControlled &&
@@ -315,7 +314,7 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
     /// renderers, renderers with additional vertex streams, disabled renderers and layers the
     /// player camera culls are skipped. Anything under a player or camera is excluded.
     /// </summary>
-    private void PrepareWorldMeshes(GameNetcodeStuff.PlayerControllerB player)
+    private void PrepareWorldMeshes(PlayerControllerB player)
     {
         var camera = player.gameplayCamera;
         var origin = player.transform.position;
@@ -330,7 +329,7 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
             var bounds = renderer.bounds;
             var distance = bounds.SqrDistance(origin);
             if (distance > MeshRange * MeshRange ||
-                filter.GetComponentInParent<GameNetcodeStuff.PlayerControllerB>() != null ||
+                filter.GetComponentInParent<PlayerControllerB>() != null ||
                 filter.GetComponentInParent<Camera>() != null)
                 continue;
             candidates.Add((filter, distance));

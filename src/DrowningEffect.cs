@@ -8,7 +8,6 @@
  * instance; LateUpdate ends it on timeout or when player, round or camera stop qualifying, and
  * Deactivate unhooks everything and destroys the sound.
  */
-using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using UnityEngine;

@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using Dissonance;
 using GameNetcodeStuff;
 using UnityEngine;

@@ -735,7 +735,7 @@ public sealed class EffectRegistry : IDisposable
       && _moonVisit == StartOfRound.Instance
       && context.Player != null
       && context.Player == GetSessionPlayer()
-      && (context.IsForced || context.Player.isPlayerDead == false);
+      && (context.IsForced || !context.Player.isPlayerDead);
 
    /// <summary>
    /// Holds the config entries themselves, so a changed Enabled or Chance applies from the next

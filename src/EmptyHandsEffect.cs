@@ -7,7 +7,6 @@
  * discard, grab, inspect and item-use input, and any inventory change ends the effect at once. The
  * static _active names the single running instance, which those prefixes read.
  */
-using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace SchizoLC;
 

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace SchizoLC;

@@ -8,7 +8,6 @@
  * walkie and scan patches keep disguised mines silent over walkies and pull their nodes into the
  * HUD scan.
  */
-using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;

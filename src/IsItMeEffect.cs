@@ -11,7 +11,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
@@ -31,7 +30,7 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
     /// Carries data from TryPrepare to Activate: the player whose body is copied, the floor point
     /// for the copy, and the anger voice to clone, which may be null.
     /// </summary>
-    internal readonly struct Appearance(GameNetcodeStuff.PlayerControllerB player, Vector3 position, AudioSource voice)
+    internal readonly struct Appearance(PlayerControllerB player, Vector3 position, AudioSource voice)
     {
         public PlayerControllerB Player { get; } = player;
         public Vector3 Position { get; } = position;

@@ -3,7 +3,6 @@
  * current moon time. Activate has the HUD read a single dialogue line with that time, and
  * Deactivate has nothing to undo.
  */
-using UnityEngine;
 
 namespace SchizoLC;
 

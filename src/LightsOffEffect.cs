@@ -7,7 +7,6 @@
  * light's remembered state.
  */
 using System.Collections.Generic;
-using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 
@@ -105,7 +104,7 @@ internal sealed class LightsOffEffect : EffectModule, IEffect<EffectContext>
     {
         private static void Postfix(RoundManager __instance, bool on)
         {
-            LightsOffEffect? effect = LightsOffEffect._active;
+            LightsOffEffect? effect = _active;
             if (effect != null && effect._facility == __instance)
                 effect._requestedPower = on;
         }

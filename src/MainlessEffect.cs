@@ -280,7 +280,7 @@ internal sealed class MainlessEffect : EffectModule, IEffect<EntranceTeleport[]>
             EffectTrigger.StartedLanding,
             EffectRegistry.EffectImpact.High,
             defaultChancePercent: 1f,
-            new TryPrepareEffect<EntranceTeleport[]>(TryPrepare),
+            TryPrepare,
             this);
 
     public override void InstallPatches(Harmony harmony)

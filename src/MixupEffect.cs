@@ -6,7 +6,6 @@
  * which leaves the label to the game.
  */
 using GameNetcodeStuff;
-using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

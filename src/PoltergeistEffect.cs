@@ -7,7 +7,6 @@
  * and TryPrepare declines while a sequence is stored.
  */
 using GameNetcodeStuff;
-using System;
 using UnityEngine;
 
 namespace SchizoLC;

@@ -3,9 +3,6 @@
  * so Deactivate has nothing to undo.
  */
 using GameNetcodeStuff;
-using TMPro;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace SchizoLC;
 

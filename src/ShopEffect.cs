@@ -7,7 +7,6 @@
  * after retrieval or a timeout. Any change in the real scene, such as the real dropship leaving
  * idle or the ship leaving, tears everything down through Deactivate.
  */
-using System;
 using UnityEngine;
 
 namespace SchizoLC;
@@ -228,7 +227,7 @@ internal sealed class ShopEffect : EffectModule, IEffect<ShopEffect.Delivery>
             // Networking, KillLocalPlayer and navigation modifiers are stripped, except the
             // retrieve trigger and the event handler. NavMeshModifier is matched by its full type
             // name rather than by type.
-            if (behaviour != null && behaviour != (MonoBehaviour)_retrieve && behaviour != (MonoBehaviour)_animationEvents &&
+            if (behaviour != null && behaviour != _retrieve && behaviour != _animationEvents &&
                 (behaviour is Unity.Netcode.NetworkBehaviour or KillLocalPlayer ||
                  behaviour.GetType().FullName == "Unity.AI.Navigation.NavMeshModifier"))
             {

@@ -13,7 +13,6 @@ using System;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
-using Unity.Netcode;
 
 namespace SchizoLC;
 
