@@ -619,7 +619,7 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
 
         var position = player.transform.position;
         if (_groundedPath.Count > 0 &&
-            (position - _groundedPath[_groundedPath.Count - 1]).sqrMagnitude < 0.09f)
+            (position - _groundedPath[_groundedPath.Count - 1]).sqrMagnitude < WaypointSpacing * WaypointSpacing)
             return;
         _groundedPath.Add(position);
         var from = Vector3.ProjectOnPlane(position - _jump.Feet, Vector3.up);
