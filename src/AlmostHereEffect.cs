@@ -175,14 +175,14 @@ internal sealed class AlmostHereEffect : EffectModule, IEffect<AlmostHereEffect.
         }
         _facedExit = null;
         _facedDoor = null;
-        RoundManager? rounds = RoundManager.Instance;
-        if (approachedDoor == null || rounds == null)
+        RoundManager? roundManager = RoundManager.Instance;
+        if (approachedDoor == null || roundManager == null)
         {
             return;
         }
         // Any living enemy within 7.7 units blocks the trigger. _facedExit stays null, so the
         // check repeats on later calls.
-        foreach (EnemyAI enemy in rounds.SpawnedEnemies)
+        foreach (EnemyAI enemy in roundManager.SpawnedEnemies)
         {
             if (enemy != null && !enemy.isEnemyDead
                 && (enemy.transform.position - player.transform.position).sqrMagnitude < EnemyRadius * EnemyRadius)
@@ -210,7 +210,7 @@ internal sealed class AlmostHereEffect : EffectModule, IEffect<AlmostHereEffect.
         Vector3 walkDirection = player.transform.right * player.moveInputVector.x
             + player.transform.forward * player.moveInputVector.y;
         float range = player.grabDistance + ApproachRange;
-        float nearestExit = range * range;
+        float nearestDistance = range * range;
         _entrances ??= Object.FindObjectsOfType<EntranceTeleport>();
         foreach (EntranceTeleport candidateExit in _entrances)
         {
@@ -223,22 +223,22 @@ internal sealed class AlmostHereEffect : EffectModule, IEffect<AlmostHereEffect.
             Bounds bounds = candidateDoor.bounds;
             float distance = bounds.SqrDistance(eye);
             Vector3 toDoor = bounds.center - eye;
-            Vector3 surface = toDoor.normalized;
-            if (distance < MinimumActivationRange * MinimumActivationRange || distance >= nearestExit
-                || Vector3.Dot(head.forward, surface) < FacingThreshold || Vector3.Dot(walkDirection, toDoor) <= 0)
+            Vector3 toDoorDirection = toDoor.normalized;
+            if (distance < MinimumActivationRange * MinimumActivationRange || distance >= nearestDistance
+                || Vector3.Dot(head.forward, toDoorDirection) < FacingThreshold || Vector3.Dot(walkDirection, toDoor) <= 0)
             {
                 continue;
             }
             // Line of sight: the door is taken if the bounds ray reports no hit beyond .2, or if
             // nothing on the round's collision mask blocks the path up to .2 short of the door
             // surface.
-            if (!bounds.IntersectRay(new Ray(eye, surface), out float hit) || hit <= DoorSurfaceTolerance
-                || !Physics.Raycast(eye, surface, hit - DoorSurfaceTolerance, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+            if (!bounds.IntersectRay(new Ray(eye, toDoorDirection), out float hit) || hit <= DoorSurfaceTolerance
+                || !Physics.Raycast(eye, toDoorDirection, hit - DoorSurfaceTolerance, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             {
                 exit = candidateExit;
                 door = candidateDoor;
                 // Later candidates must now be closer.
-                nearestExit = distance;
+                nearestDistance = distance;
             }
         }
         return door;
@@ -319,8 +319,8 @@ internal sealed class AlmostHereEffect : EffectModule, IEffect<AlmostHereEffect.
         }
         HUDManager? hud = HUDManager.Instance;
         AudioSource? targetSource = hud != null ? hud.UIAudio : null;
-        GameObject player = new("SchizoLC Almost Here Sound");
-        _sound = player.AddComponent<AudioSource>();
+        GameObject soundObject = new("SchizoLC Almost Here Sound");
+        _sound = soundObject.AddComponent<AudioSource>();
         _sound.playOnAwake = false;
         _sound.spatialBlend = 0f;
         _sound.reverbZoneMix = 0f;
@@ -572,13 +572,13 @@ internal sealed class AlmostHereEffect : EffectModule, IEffect<AlmostHereEffect.
             // The gap until the door is within grabDistance + .25. At 0, all forward motion stops.
             float distance = Mathf.Max(0, toDoor.magnitude - effect._approach.Player.grabDistance - InteractionMargin);
             toDoor.y = 0;
-            Vector3 door = toDoor.normalized;
-            float advance = Vector3.Dot(horizontal, door);
+            Vector3 doorDirection = toDoor.normalized;
+            float advance = Vector3.Dot(horizontal, doorDirection);
             if (advance > 0)
             {
                 float proximity = 1 - Mathf.Clamp01(distance / BrakingDistance);
                 float allowed = Mathf.Min(advance * (1 - proximity * proximity), distance);
-                horizontal -= door * (advance - allowed);
+                horizontal -= doorDirection * (advance - allowed);
             }
             return controller.Move(new Vector3(horizontal.x, motion.y, horizontal.z));
         }

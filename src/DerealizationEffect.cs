@@ -214,8 +214,8 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
         _active = this;
         // The alert starts silent and looping, and LateUpdate raises its volume to match progress.
         // It uses the UI mixer group only when the HUD's UI source exists.
-        var instance = new GameObject("SchizoLC Derealization");
-        _warning = instance.AddComponent<AudioSource>();
+        var soundObject = new GameObject("SchizoLC Derealization");
+        _warning = soundObject.AddComponent<AudioSource>();
         _warning.playOnAwake = false;
         _warning.loop = true;
         _warning.volume = 0;
@@ -500,9 +500,9 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
             {
                 var direction = motion.direction;
                 var side = motion.side;
-                var sideExtent = new Vector3(Mathf.Abs(direction.x) + Mathf.Abs(side.x),
+                var reach = new Vector3(Mathf.Abs(direction.x) + Mathf.Abs(side.x),
                     Mathf.Abs(direction.y) + Mathf.Abs(side.y), Mathf.Abs(direction.z) + Mathf.Abs(side.z));
-                maxDisplacement = Vector3.Max(maxDisplacement, sideExtent);
+                maxDisplacement = Vector3.Max(maxDisplacement, reach);
             }
 
             bounds.Expand(2 * maxDisplacement);
@@ -544,10 +544,10 @@ internal sealed class DerealizationEffect : EffectModule, IEffect<EffectContext>
                 var sideAmplitude = motion.side;
                 var speed = motion.speed;
                 var phase = motion.phase;
-                var side = Mathf.Sin(angle * speed + phase);
+                var sway = Mathf.Sin(angle * speed + phase);
                 // For example, progress 0.5 with power 2 moves a triangle a quarter of its drift
                 // vector.
-                var offset = direction * Mathf.Pow(progress, power) + sideAmplitude * (side * sideWeight);
+                var offset = direction * Mathf.Pow(progress, power) + sideAmplitude * (sway * sideWeight);
                 for (var corner = 0; corner < 3; corner++)
                 {
                     _positions[firstSplitVertex + vertex] = _splitPositions[vertex] + offset;

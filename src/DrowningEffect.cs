@@ -138,12 +138,12 @@ internal sealed class DrowningEffect : EffectModule, IEffect<DrowningEffect.Play
         _source.playOnAwake = false;
         _source.loop = true;
         _source.clip = playback.Clip;
-        var original = playback.Player.statusEffectAudio;
+        var statusAudio = playback.Player.statusEffectAudio;
         // Uses the player's status-effect mixer group when there is one, otherwise the default
         // output.
-        if (original != null)
+        if (statusAudio != null)
         {
-            _source.outputAudioMixerGroup = original.outputAudioMixerGroup;
+            _source.outputAudioMixerGroup = statusAudio.outputAudioMixerGroup;
         }
         _source.Play();
 
@@ -186,7 +186,7 @@ internal sealed class DrowningEffect : EffectModule, IEffect<DrowningEffect.Play
         // Example: at 1.5 s normalized is 0.3, and the offset is 2.8 times the curve value at 0.3,
         // straight down in world space.
         var normalized = elapsed / CameraSinkDuration;
-        var correction = Vector3.down *
+        var offset = Vector3.down *
             (VanillaSinkDistance *
              round.playerSinkingCurve.Evaluate(normalized));
         _view = camera.transform;
@@ -198,9 +198,9 @@ internal sealed class DrowningEffect : EffectModule, IEffect<DrowningEffect.Play
         {
             _visor = visor;
             _visorPosition = visor.localPosition;
-            visor.position += correction;
+            visor.position += offset;
         }
-        _view.position += correction;
+        _view.position += offset;
     }
 
     private void EndView(

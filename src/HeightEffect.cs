@@ -248,9 +248,9 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
         if (velocity.sqrMagnitude < 0.25f)
             return false;
 
-        for (var distance = 0.05f; distance <= WalkOffWindow; distance += 0.05f)
+        for (var seconds = 0.05f; seconds <= WalkOffWindow; seconds += 0.05f)
         {
-            var sample = feet + velocity * distance;
+            var sample = feet + velocity * seconds;
             if (Physics.Linecast(lip + Vector3.up * 0.5f, sample + Vector3.up * 0.5f,
                     mask, QueryTriggerInteraction.Ignore))
                 return false;
@@ -450,14 +450,14 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
             var takingOff = _airTime == 0f;
             if (takingOff)
             {
-                var target = Mathf.Max(speed, _approachSpeed);
-                var friction = target * 10f;
-                var desired = input * target;
+                var targetSpeed = Mathf.Max(speed, _approachSpeed);
+                var friction = targetSpeed * 10f;
+                var desired = input * targetSpeed;
                 // Without steering input, the approach heads straight for _approachTarget: it
                 // would cover the remaining distance in one step, clamped to the target speed.
                 if (_jump.Velocity != Vector3.zero && input.sqrMagnitude < 0.19f)
                     desired = Vector3.ClampMagnitude(Vector3.ProjectOnPlane(
-                        _approachTarget - _simulatedFeet, Vector3.up) / SimulationStep, target);
+                        _approachTarget - _simulatedFeet, Vector3.up) / SimulationStep, targetSpeed);
                 _airVelocity = Vector3.MoveTowards(_airVelocity, desired, friction * SimulationStep);
             }
             else if (input.sqrMagnitude > 0.01f)
@@ -528,16 +528,16 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
         if (distance <= 0f)
             return false;
         var direction = displacement / distance;
-        var down = _simulatedFeet + Vector3.up * radius;
-        var up = _simulatedFeet + Vector3.up * (height - radius);
+        var bottom = _simulatedFeet + Vector3.up * radius;
+        var top = _simulatedFeet + Vector3.up * (height - radius);
         var mask = _round!.collidersAndRoomMaskAndDefault;
-        var blocked = Physics.CapsuleCast(down, up, radius, direction, out surface,
+        var blocked = Physics.CapsuleCast(bottom, top, radius, direction, out surface,
             distance + CollisionSkin, mask, QueryTriggerInteraction.Ignore);
         var travel = blocked ? Mathf.Clamp(surface.distance - CollisionSkin, 0f, distance) : distance;
         var player = _jump.Context.Player;
         if (player.AllowPlayerDeath())
         {
-            foreach (var hit in Physics.CapsuleCastAll(down, up, radius, direction, travel,
+            foreach (var hit in Physics.CapsuleCastAll(bottom, top, radius, direction, travel,
                          -1, QueryTriggerInteraction.Collide))
             {
                 var kill = hit.collider.GetComponentInParent<KillLocalPlayer>();
@@ -622,10 +622,10 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
             (position - _groundedPath[_groundedPath.Count - 1]).sqrMagnitude < WaypointSpacing * WaypointSpacing)
             return;
         _groundedPath.Add(position);
-        var from = Vector3.ProjectOnPlane(position - _jump.Feet, Vector3.up);
+        var offset = Vector3.ProjectOnPlane(position - _jump.Feet, Vector3.up);
         var distance = _jump.Velocity == Vector3.zero
-            ? from.sqrMagnitude
-            : Vector3.Dot(from, _jump.Velocity.normalized);
+            ? offset.sqrMagnitude
+            : Vector3.Dot(offset, _jump.Velocity.normalized);
         if (distance > _checkpointDistance)
         {
             _checkpointIndex = _groundedPath.Count - 1;
@@ -653,13 +653,13 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
             _round!.StopCoroutine(_restoreView);
             RestoreView();
         }
-        var target = _camera!.transform;
-        _cameraLocalPosition = target.localPosition;
-        _cameraLocalRotation = target.localRotation;
+        var cameraTransform = _camera!.transform;
+        _cameraLocalPosition = cameraTransform.localPosition;
+        _cameraLocalRotation = cameraTransform.localRotation;
         _cameraFieldOfView = _camera.fieldOfView;
         if (_deathOverlay != null)
         {
-            ShowDeathView(target);
+            ShowDeathView(cameraTransform);
         }
         else
         {
@@ -668,7 +668,7 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
             var feet = _fallEndedAt != null ? _simulatedFeet :
                 Vector3.Lerp(_previousSimulatedFeet, _simulatedFeet,
                     _simulationRemainder / SimulationStep);
-            target.position = feet + _eyeOffset;
+            cameraTransform.position = feet + _eyeOffset;
         }
         _restoreView = _round!.StartCoroutine(RestoreViewAfterRendering());
     }
@@ -862,21 +862,21 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
     {
         static void Postfix(PlayerControllerB __instance, ref Vector3 ___walkForce)
         {
-            var height = ForPlayer(__instance);
-            if (height == null)
+            var effect = ForPlayer(__instance);
+            if (effect == null)
                 return;
 
             // Raw input is saved before any overwrite; it steers the simulated fall.
-            height._airInput = __instance.moveInputVector;
-            if (height._replaying)
+            effect._airInput = __instance.moveInputVector;
+            if (effect._replaying)
             {
-                var walking = height._nextWaypoint >= 0 &&
+                var walking = effect._nextWaypoint >= 0 &&
                     !__instance.disableMoveInput && !__instance.isTypingChat &&
                     !__instance.quickMenuManager.isMenuOpen;
                 __instance.moveInputVector = walking
-                    ? height.GetWalkInput(__instance) : Vector2.zero;
+                    ? effect.GetWalkInput(__instance) : Vector2.zero;
                 // Walk force is also cleared when GetWalkInput has just ended the walk.
-                if (!walking || height._nextWaypoint < 0)
+                if (!walking || effect._nextWaypoint < 0)
                     ___walkForce = Vector3.zero;
                 return;
             }
@@ -884,22 +884,22 @@ internal sealed class HeightEffect : EffectModule, IEffect<HeightEffect.Jump>
             var input = __instance.moveInputVector;
             var inputDirection = __instance.transform.right * input.x +
                 __instance.transform.forward * input.y;
-            var forwardGround = height.HasGroundAhead(__instance, ___walkForce);
-            var inputGround = height.HasGroundAhead(__instance, inputDirection);
+            var forwardGround = effect.HasGroundAhead(__instance, ___walkForce);
+            var inputGround = effect.HasGroundAhead(__instance, inputDirection);
             if (!forwardGround || !inputGround)
             {
                 var current = Vector3.ProjectOnPlane(__instance.thisController.velocity, Vector3.up);
                 // Only the first guard event is kept: the current velocity if above 0.2 m/s,
                 // otherwise the jump's velocity.
-                height._velocityBeforeGuard ??= current.sqrMagnitude > 0.04f
-                    ? current : height._jump.Velocity;
+                effect._velocityBeforeGuard ??= current.sqrMagnitude > 0.04f
+                    ? current : effect._jump.Velocity;
                 ___walkForce = Vector3.zero;
             }
             else if (input.sqrMagnitude > 0.19f)
             {
                 // Real input with ground both ways clears the capture, so the checkpoint window
                 // applies again.
-                height._velocityBeforeGuard = null;
+                effect._velocityBeforeGuard = null;
             }
             if (!inputGround)
                 __instance.moveInputVector = Vector2.zero;

@@ -160,16 +160,16 @@ internal sealed class HitWhoEffect : EffectModule, IEffect<HitWhoEffect.ShovelHi
         // Keeps the closest hit that is a valid, unobstructed teammate. Hits no nearer than the
         // current best are skipped before the costlier checks. Example: teammates at 1.2 and 0.7
         // give 0.7, whatever order they arrive in.
-        foreach (var hit2 in CastSwing(camera.position, camera.rotation, shovel))
+        foreach (var sweepHit in CastSwing(camera.position, camera.rotation, shovel))
         {
-            if (hit2.distance >= nearest ||
-                !hit2.transform.TryGetComponent(out PlayerControllerB teammate) ||
+            if (sweepHit.distance >= nearest ||
+                !sweepHit.transform.TryGetComponent(out PlayerControllerB teammate) ||
                 !IsTarget(player, teammate) ||
-                IsObstructed(camera.position, hit2, round))
+                IsObstructed(camera.position, sweepHit, round))
                 continue;
 
             target = teammate;
-            nearest = hit2.distance;
+            nearest = sweepHit.distance;
         }
         if (target == null)
             return false;

@@ -373,9 +373,9 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
     /// Rotates only about the vertical axis, by at most maxDegrees. It does nothing when the target
     /// is almost directly above or below, where there is no usable horizontal direction.
     /// </summary>
-    private static void Face(Transform body, Vector3 viewer, float maxDegrees)
+    private static void Face(Transform body, Vector3 target, float maxDegrees)
     {
-        var direction = Vector3.ProjectOnPlane(viewer - body.position, Vector3.up);
+        var direction = Vector3.ProjectOnPlane(target - body.position, Vector3.up);
         if (direction.sqrMagnitude > 0.001f)
         {
             body.rotation = Quaternion.RotateTowards(
@@ -546,12 +546,12 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
                 continue;
             }
 
-            var sharedPosition = crossing.Opening.Center;
+            var center = crossing.Opening.Center;
             var position = FindFloor(
-                sharedPosition,
+                center,
                 crossing.Opening.HalfHeight + 1f,
                 round,
-                sharedPosition.y - crossing.Opening.HalfHeight);
+                center.y - crossing.Opening.HalfHeight);
             // There is a single _doorPosition, so each Fire in the same frame sees the position
             // written just before it.
             if (!HasNearbyTeammate(round, player, position))
@@ -571,12 +571,12 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
             return false;
         }
 
-        if (door is not DoorLock inside)
+        if (door is not DoorLock doorLock)
         {
             return IsSecurityDoorOpen((TerminalAccessibleObject)door);
         }
 
-        return IsDoorOpened(inside);
+        return IsDoorOpened(doorLock);
     }
 
     /// <summary>
@@ -628,17 +628,17 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
 
             // Half-extent vectors of the box along each local axis, expressed in world space.
             var extents = obstacle.size * 0.5f;
-            Span<Vector3> largestAxes = stackalloc Vector3[3];
-            largestAxes[0] = transform.TransformVector(Vector3.right * extents.x);
-            largestAxes[1] = transform.TransformVector(Vector3.up * extents.y);
-            largestAxes[2] = transform.TransformVector(Vector3.forward * extents.z);
+            Span<Vector3> halfAxes = stackalloc Vector3[3];
+            halfAxes[0] = transform.TransformVector(Vector3.right * extents.x);
+            halfAxes[1] = transform.TransformVector(Vector3.up * extents.y);
+            halfAxes[2] = transform.TransformVector(Vector3.forward * extents.z);
 
             // The most vertical axis is the doorway's height.
             var height = 0;
-            for (var i = 1; i < largestAxes.Length; ++i)
+            for (var i = 1; i < halfAxes.Length; ++i)
             {
                 // Example: if a box's local z axis points up in the world, index 2 wins.
-                if (Mathf.Abs(largestAxes[i].normalized.y) > Mathf.Abs(largestAxes[height].normalized.y))
+                if (Mathf.Abs(halfAxes[i].normalized.y) > Mathf.Abs(halfAxes[height].normalized.y))
                 {
                     height = i;
                 }
@@ -646,14 +646,14 @@ internal sealed class IsItMeEffect : EffectModule, IEffect<IsItMeEffect.Appearan
 
             // The two remaining indices are the other axes, and the longer of them in world length
             // is the width. Example: with height 1, the candidates are 2 and 0.
-            var firstWidth = (height + 1) % largestAxes.Length;
-            var secondWidth = (height + 2) % largestAxes.Length;
-            var width = largestAxes[firstWidth].sqrMagnitude > largestAxes[secondWidth].sqrMagnitude
-                ? largestAxes[firstWidth]
-                : largestAxes[secondWidth];
+            var firstWidth = (height + 1) % halfAxes.Length;
+            var secondWidth = (height + 2) % halfAxes.Length;
+            var width = halfAxes[firstWidth].sqrMagnitude > halfAxes[secondWidth].sqrMagnitude
+                ? halfAxes[firstWidth]
+                : halfAxes[secondWidth];
 
             _width = frame.InverseTransformVector(width);
-            _height = frame.InverseTransformVector(largestAxes[height]);
+            _height = frame.InverseTransformVector(halfAxes[height]);
         }
 
         public Behaviour Door { get; }

@@ -37,7 +37,7 @@ internal sealed class MainlessEffect : EffectModule, IEffect<EntranceTeleport[]>
         // Each entrance is boarded only once, and it needs an entrance point and its own
         // BoxCollider to size the barricade.
         if (_barricades.ContainsKey(entrance) || entrance.entrancePoint == null ||
-            !entrance.TryGetComponent(out BoxCollider entrancePoint))
+            !entrance.TryGetComponent(out BoxCollider entranceCollider))
             return;
 
         bool inside = !entrance.isEntranceToBuilding;
@@ -50,22 +50,22 @@ internal sealed class MainlessEffect : EffectModule, IEffect<EntranceTeleport[]>
         // Inside, the facing snaps to the horizontal axis of the entrance collider it lies closest to.
         if (inside)
         {
-            Vector3 roomX = Vector3.ProjectOnPlane(entrancePoint.transform.right, Vector3.up).normalized;
-            Vector3 roomZ = Vector3.ProjectOnPlane(entrancePoint.transform.forward, Vector3.up).normalized;
+            Vector3 roomX = Vector3.ProjectOnPlane(entranceCollider.transform.right, Vector3.up).normalized;
+            Vector3 roomZ = Vector3.ProjectOnPlane(entranceCollider.transform.forward, Vector3.up).normalized;
             // For a facing of (0.8, 0, 0.6) with roomX (1, 0, 0) and roomZ (0, 0, 1), the x dot
             // product 0.8 beats 0.6, so the facing becomes (1, 0, 0); the sign keeps it on the
             // side the entrance point faced.
-            Vector3 awayFromInside = Mathf.Abs(Vector3.Dot(faceDirection, roomX)) >
+            Vector3 closestAxis = Mathf.Abs(Vector3.Dot(faceDirection, roomX)) >
                                      Mathf.Abs(Vector3.Dot(faceDirection, roomZ))
                 ? roomX
                 : roomZ;
-            faceDirection = awayFromInside * Mathf.Sign(Vector3.Dot(awayFromInside, faceDirection));
+            faceDirection = closestAxis * Mathf.Sign(Vector3.Dot(closestAxis, faceDirection));
         }
 
         Quaternion rotation = Quaternion.LookRotation(faceDirection);
         Bounds doorBounds = ProjectBounds(
-            entrancePoint.transform,
-            new Bounds(entrancePoint.center, entrancePoint.size),
+            entranceCollider.transform,
+            new Bounds(entranceCollider.center, entranceCollider.size),
             rotation);
 
         // Inside, a door frame mesh, when one is found, sizes the barricade instead of the
@@ -126,15 +126,15 @@ internal sealed class MainlessEffect : EffectModule, IEffect<EntranceTeleport[]>
         }
 
         float braceLength = height * 0.92f;
-        float braceAngle = width * 0.37f;
-        AddBoard(barricade.transform, "Upright", new Vector3(-braceAngle, 0f, 0.085f),
+        float uprightOffset = width * 0.37f;
+        AddBoard(barricade.transform, "Upright", new Vector3(-uprightOffset, 0f, 0.085f),
             new Vector3(braceLength, 0.16f, 0.085f), 90f, 0.62f, tint);
-        AddBoard(barricade.transform, "Upright", new Vector3(braceAngle, 0f, 0.085f),
+        AddBoard(barricade.transform, "Upright", new Vector3(uprightOffset, 0f, 0.085f),
             new Vector3(braceLength, 0.16f, 0.085f), 90f, 0.68f, tint);
 
-        // With width 2 and height 2.5, braceAngle is 0.74 and braceLength is 2.3, so the diagonal
+        // With width 2 and height 2.5, uprightOffset is 0.74 and braceLength is 2.3, so the diagonal
         // spans (1.48, 1.886), is about 2.4 long and is tilted about 52 degrees.
-        Vector2 angledBrace = new(braceAngle * 2f, braceLength * 0.82f);
+        Vector2 angledBrace = new(uprightOffset * 2f, braceLength * 0.82f);
         float angle = Mathf.Atan2(angledBrace.y, angledBrace.x) * Mathf.Rad2Deg;
         AddBoard(
             barricade.transform,
@@ -175,11 +175,11 @@ internal sealed class MainlessEffect : EffectModule, IEffect<EntranceTeleport[]>
         Vector3 x = inverse * source.TransformVector(Vector3.right * extents.x);
         Vector3 y = inverse * source.TransformVector(Vector3.up * extents.y);
         Vector3 z = inverse * source.TransformVector(Vector3.forward * extents.z);
-        var local = 2f * new Vector3(
+        var size = 2f * new Vector3(
             Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x),
             Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y),
             Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
-        return new Bounds(inverse * source.TransformPoint(bounds.center), local);
+        return new Bounds(inverse * source.TransformPoint(bounds.center), size);
     }
 
     private void AddBoard(

@@ -51,7 +51,7 @@ internal sealed class MonstersEffect : EffectModule, IEffect<MonstersEffect.Play
             return false;
         }
 
-        (AudioClip? Clip, AudioSource? Source) metalfeet = default;
+        (AudioClip? Clip, AudioSource? Source) dogBreathing = default;
         (AudioClip? Clip, AudioSource? Source) footsteps = default;
 
         // The first match of each kind wins, and both loops stop as soon as both clips are found.
@@ -70,12 +70,12 @@ internal sealed class MonstersEffect : EffectModule, IEffect<MonstersEffect.Play
                     continue;
                 }
 
-                if (metalfeet.Clip == null
+                if (dogBreathing.Clip == null
                     && prefab.TryGetComponent(out MouthDogAI dog))
                 {
                     // Keeps the dog's voice source so its mixer group can be reused for the fake
                     // sound.
-                    metalfeet = (dog.breathingSFX, dog.creatureVoice);
+                    dogBreathing = (dog.breathingSFX, dog.creatureVoice);
                 }
 
                 if (footsteps.Clip == null
@@ -84,13 +84,13 @@ internal sealed class MonstersEffect : EffectModule, IEffect<MonstersEffect.Play
                     footsteps = FindGiantStomp(prefab);
                 }
 
-                if (metalfeet.Clip != null && footsteps.Clip != null)
+                if (dogBreathing.Clip != null && footsteps.Clip != null)
                 {
                     break;
                 }
             }
 
-            if (metalfeet.Clip != null && footsteps.Clip != null)
+            if (dogBreathing.Clip != null && footsteps.Clip != null)
             {
                 break;
             }
@@ -98,11 +98,11 @@ internal sealed class MonstersEffect : EffectModule, IEffect<MonstersEffect.Play
 
         // The giant is chosen whenever it is the only clip found, and half the time when both are.
         bool useGiant = footsteps.Clip != null
-            && (metalfeet.Clip == null || _random.Next(2) == 0);
+            && (dogBreathing.Clip == null || _random.Next(2) == 0);
 
         (AudioClip? Clip, AudioSource? Source) selected = useGiant
             ? footsteps
-            : metalfeet;
+            : dogBreathing;
 
         if (selected.Clip == null)
         {

@@ -65,10 +65,10 @@ internal sealed class PoltergeistEffect : EffectModule, IEffect<PoltergeistEffec
 
             trigger.TryGetComponent(out DoorLock doorLock);
             // Counts as a door when it has a DoorLock or is a big door terminal object.
-            bool isHingedDoor = doorLock != null
+            bool isDoor = doorLock != null
                 || (trigger.TryGetComponent(out TerminalAccessibleObject doorSystem)
                     && doorSystem.isBigDoor);
-            if (!isHingedDoor)
+            if (!isDoor)
             {
                 continue;
             }

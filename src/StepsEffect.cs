@@ -168,7 +168,7 @@ internal sealed class StepsEffect : EffectModule, IEffect<StepsEffect.Walk>
 		float shift = _random.Next(-12, 13);
 		Plane[] frustum = GeometryUtility.CalculateFrustumPlanes(camera);
 		// Reused across attempts; only the first count entries belong to the current attempt.
-		Step[] hidden = new Step[MaximumSteps];
+		Step[] attemptSteps = new Step[MaximumSteps];
 
 		for (int offset = 0; offset < 24; offset++)
 		{
@@ -199,7 +199,7 @@ internal sealed class StepsEffect : EffectModule, IEffect<StepsEffect.Walk>
 				previous = floor.point;
 
 				if (index >= 0)
-					hidden[count++] = new Step(floor.point, PickSurfaceClip(floor.collider, surfaces) ?? fallback);
+					attemptSteps[count++] = new Step(floor.point, PickSurfaceClip(floor.collider, surfaces) ?? fallback);
 			}
 
 			// Only a strictly longer run replaces the current best, so a tie keeps the earlier
@@ -207,14 +207,14 @@ internal sealed class StepsEffect : EffectModule, IEffect<StepsEffect.Walk>
 			if (count < MinimumSteps || count <= steps.Length)
 				continue;
 
-			bool hiddenEnding = IsOutsideView(hidden[count - 1].Position, frustum);
-			bool hiddenStart = IsOutsideView(hidden[0].Position, frustum);
+			bool hiddenEnding = IsOutsideView(attemptSteps[count - 1].Position, frustum);
+			bool hiddenStart = IsOutsideView(attemptSteps[0].Position, frustum);
 
 			if (!hiddenEnding && !hiddenStart)
 				continue;
 
 			steps = new Step[count];
-			Array.Copy(hidden, steps, count);
+			Array.Copy(attemptSteps, steps, count);
 
 			// The ending plays at the last step, so the order is chosen to finish at a hidden end:
 			// reversed when only the start is hidden, a coin flip when both are.
@@ -323,8 +323,8 @@ internal sealed class StepsEffect : EffectModule, IEffect<StepsEffect.Walk>
 				volume: 0.6f, pitch, 1f, 15f);
 			// The last step waits for the longer of the interval and the clip, so the ending never
 			// overlaps it; a 0.6 s clip at pitch 1 waits 0.6 s instead of 0.48 s.
-			float take = _nextStep == walk.Steps.Length ? Mathf.Max(StepInterval, duration) : StepInterval;
-			_nextSoundAt = now + take;
+			float wait = _nextStep == walk.Steps.Length ? Mathf.Max(StepInterval, duration) : StepInterval;
+			_nextSoundAt = now + wait;
 		}
 		else if (_nextStep == walk.Steps.Length)
 		{
@@ -485,10 +485,10 @@ internal sealed class StepsEffect : EffectModule, IEffect<StepsEffect.Walk>
 		source.minDistance = minDistance;
 		source.maxDistance = maxDistance;
 		source.pitch = pitch;
-		AudioSource voice = _walk.Player.movementAudio;
+		AudioSource movementAudio = _walk.Player.movementAudio;
 
-		if (voice != null)
-			source.outputAudioMixerGroup = voice.outputAudioMixerGroup;
+		if (movementAudio != null)
+			source.outputAudioMixerGroup = movementAudio.outputAudioMixerGroup;
 
 		source.PlayOneShot(clip, volume);
 		return clip.length / pitch;
@@ -637,12 +637,12 @@ internal sealed class TeleportingEffect : EffectModule, IEffect<TeleportingEffec
 		GameObject holder = new("SchizoLC Teleporting Audio");
 		_audio = holder.AddComponent<AudioSource>();
 		_audio.playOnAwake = false;
-		AudioSource voice = player.movementAudio;
+		AudioSource movementAudio = player.movementAudio;
 
-		if (voice != null)
+		if (movementAudio != null)
 		{
-			_audio.outputAudioMixerGroup = voice.outputAudioMixerGroup;
-			_audio.volume = voice.volume;
+			_audio.outputAudioMixerGroup = movementAudio.outputAudioMixerGroup;
+			_audio.volume = movementAudio.volume;
 		}
 
 		_audio.PlayOneShot(playback.Teleporter.beamUpPlayerBodySFX);

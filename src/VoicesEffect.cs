@@ -209,9 +209,9 @@ internal sealed class VoicesEffect : EffectModule, IEffect<EffectContext>
                 // 0.432.
                 if (_energy >= (double)(MinimumRms * MinimumRms) * SampleRate)
                 {
-                    var sample = _samples[_nextSlot];
+                    var clip = _samples[_nextSlot];
                     // Copies the buffer back to front, so each stored clip plays reversed.
-                    for (var j = 0; j < SampleRate; j++) sample[j] = _capture[SampleRate - 1 - j];
+                    for (var j = 0; j < SampleRate; j++) clip[j] = _capture[SampleRate - 1 - j];
                     _nextSlot = (_nextSlot + 1) % Capacity;
                     // Once full, new clips overwrite the oldest slot and the count stays at
                     // Capacity.
