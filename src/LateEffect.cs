@@ -57,7 +57,7 @@ internal sealed class LateEffect : EffectModule, IEffect<EffectContext>
         return round != null && !round.shipIsLeaving && time != null &&
             time.currentDayTimeStarted && context.Location == EffectLocation.Facility &&
             context.MoonTime.HasValue &&
-            context.MoonTime.GetValueOrDefault() * time.numberOfHours >= EveningHours;
+            context.MoonTime.Value * time.numberOfHours >= EveningHours;
     }
 
     /// <summary>
@@ -130,7 +130,7 @@ internal sealed class LateEffect : EffectModule, IEffect<EffectContext>
     {
         // Only the instance that set _active restores anything, and restoration is skipped if
         // TimeOfDay was replaced after Activate.
-        if (_active is not { } effect || !ReferenceEquals(effect, this))
+        if (!ReferenceEquals(_active, this))
         {
             return;
         }
