@@ -39,7 +39,7 @@ namespace UnityEngine
         public bool isPartOfStaticBatch { get; set; }
         // The engine hands out and keeps copies of the array, as with SkinnedMeshRenderer.bones.
         public Material[] sharedMaterials { get => (Material[])_sharedMaterials.Clone(); set => _sharedMaterials = (Material[])value.Clone(); }
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
+        public Material sharedMaterial { get => _sharedMaterials.FirstOrDefault(); set => _sharedMaterials = new[] { value }; }
         public Bounds localBounds
         {
             get => _localBounds ?? ((this as SkinnedMeshRenderer)?.sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh)?.bounds ?? default;
